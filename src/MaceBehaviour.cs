@@ -74,6 +74,7 @@ namespace Mace
         public GameObject healthyModel;
         public GameObject brokenModel;
         private int _groundLayerMask;
+        internal static int GroundLayerMask => LayerMask.GetMask("Default", "NavmeshOnly", "PlayerOnlyCollision");
 
         private ItemMelee _itemMelee;
         private ItemBattery _itemBattery;
@@ -125,7 +126,7 @@ namespace Mace
 
         private void Awake()
         {
-            _groundLayerMask = LayerMask.GetMask("Default", "NavmeshOnly", "PlayerOnlyCollision");
+            _groundLayerMask = GroundLayerMask;
             _itemMelee = GetComponent<ItemMelee>();
             _itemBattery = GetComponent<ItemBattery>();
             _physGrabObject = GetComponent<PhysGrabObject>();
@@ -824,23 +825,37 @@ namespace Mace
             // The ray starts 0.1 m above the controller, so a cast beginning at floor level still
             // hits that floor.
             Vector3 rayStart = collision.transform.position + Vector3.up * 0.1f;
+            if (!TryFindGround(rayStart, rayDistance, _groundLayerMask, _physGrabObject, _groundHits, out float bestY))
+            {
+                return false;
+            }
+
+            // Ground above the peak gives a drop of 0, not a negative value.
+            totalDrop = Mathf.Max(0f, peakY - bestY);
+            return IsFinite(totalDrop);
+        }
+
+        // Shared with MaceTargetClearance: the nearest ground below rayStart, as the mace's own
+        // ground test sees it.
+        internal static bool TryFindGround(Vector3 rayStart, float rayDistance, int layerMask, PhysGrabObject self, RaycastHit[] hits, out float groundY)
+        {
             // Hits come back unordered and are capped at the 32-slot buffer, hence the
             // nearest-distance scan below.
-            int hitCount = Physics.RaycastNonAlloc(rayStart, Vector3.down, _groundHits, rayDistance, _groundLayerMask, QueryTriggerInteraction.Ignore);
+            int hitCount = Physics.RaycastNonAlloc(rayStart, Vector3.down, hits, rayDistance, layerMask, QueryTriggerInteraction.Ignore);
             float bestDistance = float.MaxValue;
             float bestY = 0f;
             bool hasBest = false;
             // 遍历全部命中，跳过敌人、本武器自身与过陡的表面，取最近的有效地面。
             for (int rayIndex = 0; rayIndex < hitCount; rayIndex++)
             {
-                RaycastHit hit = _groundHits[rayIndex];
+                RaycastHit hit = hits[rayIndex];
                 if (IsEnemyCollider(hit.collider))
                 {
                     continue;
                 }
 
                 PhysGrabObject hitGrabbable = hit.collider.GetComponentInParent<PhysGrabObject>();
-                if (hitGrabbable != null && hitGrabbable == _physGrabObject)
+                if (hitGrabbable != null && hitGrabbable == self)
                 {
                     continue;
                 }
@@ -860,14 +875,8 @@ namespace Mace
                 }
             }
 
-            if (!hasBest)
-            {
-                return false;
-            }
-
-            // Ground above the peak gives a drop of 0, not a negative value.
-            totalDrop = Mathf.Max(0f, peakY - bestY);
-            return IsFinite(totalDrop);
+            groundY = bestY;
+            return hasBest;
         }
 
         // 复现 PlayerCollisionController.CheckGrounded 同形的"OverlapSphere 查敌人"判定。
