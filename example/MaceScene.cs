@@ -37,6 +37,8 @@ public sealed class MaceScene
     {
         StartPlugin();
         StubScene.Clear();
+        // RPCs still waiting for the last scene's objects find them gone.
+        PhotonNetwork.DeliverWaiting();
         PhotonNetwork.InRoom = false;
         PhotonNetwork.LocalPlayer = PhotonNetwork.MasterClient = new Player(1);
         SemiFunc.InMenuLevel = false;

@@ -3,7 +3,6 @@ using System.Linq;
 using HarmonyLib;
 using Mace.Example;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 
@@ -123,21 +122,8 @@ public class JobTests
     [Fact]
     public void Multiplayer_TheClientsReportedHeightIsKeptAndUsedByTheMaster()
     {
-        var s = TestHost.Build();
-        var master = PhotonNetwork.MasterClient;
-        var client = new Player(2);
-        PhotonNetwork.InRoom = true;
-        PhotonNetwork.LocalPlayer = client;
-        s.Avatar.photonView.Owner = client;
-
-        s.Lift(5f);
-        s.Frame();
+        var s = TestHost.ReportedFrom(5f);
         Assert.Equal(1, PhotonNetwork.WaitingRpcCount);
-
-        // The same scene, now seen from the master: the avatar is the client's.
-        PhotonNetwork.LocalPlayer = master;
-        s.Avatar.isLocal = false;
-        s.Grab.grabbedLocal = false;
         PhotonNetwork.DeliverWaiting();
         s.SetState(ItemMelee.State.Swinging);
         Assert.Equal(288, s.HitLoss(s.Enemies[0]));

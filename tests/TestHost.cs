@@ -4,6 +4,8 @@ using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
 using Mace.Example;
+using Photon.Pun;
+using Photon.Realtime;
 using Xunit;
 
 // The stand-ins hold one scene, so tests run one at a time.
@@ -48,6 +50,23 @@ internal static class TestHost
         int before = enemy.Health.healthCurrent;
         s.Hit(enemy);
         return before - enemy.Health.healthCurrent;
+    }
+
+    /// <summary>
+    /// A client (actor 2) holding the mace is lifted, so its height report waits for the master;
+    /// then the same scene is seen from the master, where the avatar is the client's.
+    /// </summary>
+    public static MaceScene ReportedFrom(float height)
+    {
+        var s = Build();
+        var master = PhotonNetwork.MasterClient;
+        PhotonNetwork.InRoom = true;
+        PhotonNetwork.LocalPlayer = s.Avatar.photonView.Owner = new Player(2);
+        s.Lift(height);
+        PhotonNetwork.LocalPlayer = master;
+        s.Avatar.isLocal = false;
+        s.Grab.grabbedLocal = false;
+        return s;
     }
 
     /// <summary>Sets a plug-in config entry for the length of one action.</summary>
