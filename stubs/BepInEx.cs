@@ -76,7 +76,7 @@ namespace BepInEx.Configuration
             var id = section + "." + key;
             if (!_entries.TryGetValue(id, out var entry))
             {
-                entry = new ConfigEntry<T>(defaultValue, description);
+                entry = new ConfigEntry<T>(defaultValue);
                 _entries[id] = entry;
             }
             return (ConfigEntry<T>)entry;
@@ -85,13 +85,11 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(T value, string description)
+        internal ConfigEntry(T value)
         {
             Value = value;
-            Description = description;
         }
 
         public T Value { get; set; }
-        public string Description { get; }
     }
 }
