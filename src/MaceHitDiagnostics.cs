@@ -259,8 +259,8 @@ internal static class MaceHitDiagnostics
 
     /// <summary>
     /// A height exactly on a boundary gets the higher label; for example, a height equal to
-    /// deadHeight reads "第一段". Checks go upward, so a missing second knee still allows the lower
-    /// labels.
+    /// deadHeight reads "第一段". Checks go upward; without a usable second knee the curve keeps its
+    /// second segment, so every height past the first knee reads "第二段".
     /// </summary>
     private static string DescribeCurveSegment(float height, float deadHeight, float kneeHeight, float secondKneeHeight)
     {
@@ -268,8 +268,7 @@ internal static class MaceHitDiagnostics
         if (height < deadHeight) return "基础段";
         if (!IsFinite(kneeHeight)) return "N/A";
         if (height < kneeHeight) return "第一段";
-        if (!IsFinite(secondKneeHeight)) return "N/A";
-        return height < secondKneeHeight ? "第二段" : "第三段";
+        return !IsFinite(secondKneeHeight) || height < secondKneeHeight ? "第二段" : "第三段";
     }
 
     private static string FormatSegment(string name, float slope, float damage, float atHeight)

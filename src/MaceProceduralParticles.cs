@@ -28,7 +28,7 @@ internal static class MaceProceduralParticles
         SanitizeSizeRange(ref minSize, ref maxSize, DefaultHitMinSize, DefaultHitMaxSize);
         var ps = Create("MaceHitParticles", position, Quaternion.identity, scale: 1f, destroyDelay: destroyDelay);
         var main = ps.main;
-        main.duration = DefaultStunMaxSize;
+        main.duration = 0.2f;
         main.startLifetime = new ParticleSystem.MinMaxCurve(0.35f, 0.50f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(3f, 5f);
         main.startSize = new ParticleSystem.MinMaxCurve(minSize, maxSize);
@@ -66,7 +66,7 @@ internal static class MaceProceduralParticles
 
         var ps = Create("MaceShockwaveParticles", position, Quaternion.identity, scale: 1f, destroyDelay: destroyDelay);
         var main = ps.main;
-        main.duration = DefaultHitMaxSize;
+        main.duration = 0.3f;
         main.startLifetime = new ParticleSystem.MinMaxCurve(0.45f, 0.75f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(5f, 9f);
         main.startSize = new ParticleSystem.MinMaxCurve(minSize, maxSize);
@@ -101,7 +101,7 @@ internal static class MaceProceduralParticles
 
             // EmitParams velocity replaces main.startSpeed, so this range sets the real outward
             // speed.
-            Vector3 velocity = dir * Random.Range(5f, 9f) + Vector3.up * Random.Range(DefaultStunMaxSize, 1.2f);
+            Vector3 velocity = dir * Random.Range(5f, 9f) + Vector3.up * Random.Range(0.2f, 1.2f);
             ps.Emit(new ParticleSystem.EmitParams
             {
                 position = position + dir * radius + Vector3.up * height,
@@ -123,8 +123,8 @@ internal static class MaceProceduralParticles
         SanitizeSizeRange(ref minSize, ref maxSize, DefaultStunMinSize, DefaultStunMaxSize);
         var ps = Create("MaceStunParticles", position, Quaternion.identity, scale: 1f, destroyDelay: destroyDelay);
         var main = ps.main;
-        main.duration = DefaultStunMaxSize;
-        main.startLifetime = DefaultHitMaxSize;
+        main.duration = 0.2f;
+        main.startLifetime = 0.3f;
         main.startSpeed = new ParticleSystem.MinMaxCurve(2f, 3f);
         main.startSize = new ParticleSystem.MinMaxCurve(minSize, maxSize);
         main.startColor = Color.white;
@@ -133,7 +133,7 @@ internal static class MaceProceduralParticles
 
         var shape = ps.shape;
         shape.shapeType = ParticleSystemShapeType.Sphere;
-        shape.radius = DefaultStunMaxSize;
+        shape.radius = 0.2f;
 
         ApplyRenderer(ps, material);
         PlayAndEmit(ps, count);
@@ -195,7 +195,7 @@ internal static class MaceProceduralParticles
 
         var ps = root.AddComponent<ParticleSystem>();
         var main = ps.main;
-        main.duration = DefaultStunMaxSize;
+        main.duration = 0.2f;
         main.loop = false;
         main.playOnAwake = false;
         main.simulationSpace = ParticleSystemSimulationSpace.World;

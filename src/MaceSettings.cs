@@ -43,7 +43,7 @@ public class MaceSettings : ScriptableObject
     /// <summary>
     /// The same limit applies here: the 0..1 range is enforced only in the inspector.
     /// </summary>
-    [Tooltip("第二拐点后斜率相对“第一拐点后斜率”的比例。默认 0.5（57/m × 0.5 = 28.5/m）；0 表示 500 伤害后不再增长。")]
+    [Tooltip("第二拐点后斜率相对“第一拐点后斜率”的比例。默认 0.5（60/m × 0.5 = 30/m）；0 表示 500 伤害后不再增长。")]
     [Range(0f, 1f)]
     public float secondKneeSlopeScale = 0.5f;
 

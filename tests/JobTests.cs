@@ -152,6 +152,13 @@ public class JobTests
         var entry = Assert.Single(TestHost.LinesSince(mark), l => l.Contains("[MaceHit]"));
         Assert.Equal(4, entry.Split("[MaceHit]").Length - 1);
         Assert.Contains("伤害=288", entry);
+
+        // A second knee at 0 damage is dropped: past the first knee the hit is on the second segment.
+        var flat = TestHost.Build();
+        flat.Mace.settings.secondKneeDamage = 0f;
+        mark = TestHost.Lines.Count;
+        TestHost.With("Debug", "DetailedHitLogging", false, true, () => flat.Smash(10f));
+        Assert.Contains(TestHost.LinesSince(mark), l => l.Contains("伤害=600") && l.Contains("曲线=第二段"));
     }
 
     [Theory]
