@@ -133,14 +133,14 @@ namespace Mace {
             float deadHeight = settings.deadHeight;
             float damagePerMeter = settings.damagePerMeter;
             int kneeDamage = settings.kneeDamage;
-            float shapedPostKneeSlopeScale = settings.postKneeSlopeScale;
+            float postKneeSlopeScale = settings.postKneeSlopeScale;
             ResolveSecondKnee(
                 settings.secondKneeDamage,
                 settings.secondKneeSlopeScale,
                 out secondKneeDamage,
                 out secondKneeSlopeScale);
 
-            if (!IsFinite(deadHeight) || !IsFinite(damagePerMeter) || !IsFinite(shapedPostKneeSlopeScale)) {
+            if (!IsFinite(deadHeight) || !IsFinite(damagePerMeter) || !IsFinite(postKneeSlopeScale)) {
                 return false;
             }
             if (damagePerMeter <= 0f || kneeDamage <= baseDamage) {
@@ -149,7 +149,7 @@ namespace Mace {
 
             kneeHeight = deadHeight + (float)((kneeDamage - (double)baseDamage) / damagePerMeter);
 
-            float firstSlope = shapedPostKneeSlopeScale > 0f ? shapedPostKneeSlopeScale : 0f;
+            float firstSlope = postKneeSlopeScale > 0f ? postKneeSlopeScale : 0f;
             double firstPostKneeSlope = (double)damagePerMeter * firstSlope;
             postKneeSlope = (float)firstPostKneeSlope;
 
@@ -173,7 +173,7 @@ namespace Mace {
             return settings != null && damage > baseDamage;
         }
 
-        /// <summary>Stamina bars the mace charges for a smash of this damage (whole bars).</summary>
+        /// <summary>Battery bars the mace charges for a smash of this damage (whole bars).</summary>
         public static int CostBars(int damage, MaceSettings settings) {
             if (settings == null) return 0;
             // Damage equal to the threshold still costs the normal bar count.
