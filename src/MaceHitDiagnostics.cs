@@ -123,14 +123,13 @@ internal static class MaceHitDiagnostics
                 out var secondKneeHeight,
                 out var segment3Slope);
 
-            var height = adjustedHeight;
             var attacker = behaviour.LockedAttacker;
             var time = Time.time;
             var swingSeq = behaviour.SwingSeq;
             var swingIdleGap = behaviour.SwingIdleGap;
             var swingContinued = behaviour.SwingContinued;
 
-            var segmentLabel = DescribeCurveSegment(height, deadHeight, kneeHeight, secondKneeHeight);
+            var segmentLabel = DescribeCurveSegment(adjustedHeight, deadHeight, kneeHeight, secondKneeHeight);
 
             // Lists the knee heights this hit exceeded. With knees at 5.0 m and 8.0 m, 6.0 m gives
             // "第一拐点", 9.0 m gives "第一/第二拐点" and 4.0 m gives "无". The result is N/A only when
@@ -144,10 +143,10 @@ internal static class MaceHitDiagnostics
             }
             else
             {
-                string c = "";
-                if (hasKnee && height > kneeHeight) c = "第一";
-                if (hasSecond && height > secondKneeHeight) c = c.Length == 0 ? "第二" : c + "/第二";
-                crossed = c.Length == 0 ? "无" : c + "拐点";
+                string knees = "";
+                if (hasKnee && adjustedHeight > kneeHeight) knees = "第一";
+                if (hasSecond && adjustedHeight > secondKneeHeight) knees = knees.Length == 0 ? "第二" : knees + "/第二";
+                crossed = knees.Length == 0 ? "无" : knees + "拐点";
             }
 
             var special = settings != null
@@ -185,19 +184,17 @@ internal static class MaceHitDiagnostics
                 }
             }
 
-            var healthCohort = healthBefore.Valid ? I(healthBefore.HealthCurrent) : "N/A";
+            var remainingHealth = healthBefore.Valid ? I(healthBefore.HealthCurrent) : "N/A";
 
             var enemyName = enemy != null ? enemy.name : "<N/A>";
             var attackerName = attacker != null ? attacker.name : "<无>";
             var masterOrSingle = SemiFunc.IsMasterClientOrSingleplayer();
-            var batteryFmt1Before = F1(batteryLifeBefore);
-            var batteryFmt1After = F1(batteryLifeAfter);
 
             var soundTier = isAirHit ? "空中" : "普通档";
 
             var sb = new System.Text.StringBuilder(512);
             sb.Append("[MaceHit] 伤害=").Append(I(damage))
-              .Append(" 高度=").Append(F2(height)).Append('m')
+              .Append(" 高度=").Append(F2(adjustedHeight)).Append('m')
               .Append("（原始").Append(F2(rawPlayerDrop)).Append(" - 净空")
               .Append(F2(targetClearance)).Append("，有效=").Append(B(clearanceValid)).Append('）')
               .Append(" | 目标=").Append(enemyName)
@@ -226,9 +223,9 @@ internal static class MaceHitDiagnostics
               .Append(" 重扣=").Append(Plugin.HeavyCostEnabled ? "开" : "关")
               .Append(" | 扣").Append(I(actualCostBars)).Append("格 ")
               .Append(I(batteryLifeIntBefore)).Append("→").Append(I(batteryLifeIntAfter))
-              .Append(" (").Append(batteryFmt1Before).Append("→").Append(batteryFmt1After).Append(')')
+              .Append(" (").Append(F1(batteryLifeBefore)).Append("→").Append(F1(batteryLifeAfter)).Append(')')
               .Append(" | 封顶=").Append(YesNo(costCapApplied))
-              .Append(" 剩余HP=").Append(healthCohort)
+              .Append(" 剩余HP=").Append(remainingHealth)
               .Append(" 本次扣费=").Append(YesNo(chargedThisHit));
             sb.Append(Environment.NewLine);
 
