@@ -14,11 +14,11 @@ namespace Mace
         private readonly Collider[] _groundOverlaps = new Collider[32];
         private readonly RaycastHit[] _groundHits = new RaycastHit[32];
         /// <summary>
-        /// Set to the same value as NoFallTime, so grace-window checks start out expired.
+        /// Starts at NoFallTime, so grace-window checks start out expired.
         /// </summary>
-        private float _lastTotalDropTime = -9999f;
-        private float _lastSwingExitTime = -9999f;
-        // 最近一次摇击会话开始前的空闲时长（秒）；没有上一次会话时为 NaN。
+        private float _lastTotalDropTime = NoFallTime;
+        private float _lastSwingExitTime = NoFallTime;
+        // 最近一次挥击会话开始前的空闲时长（秒）；没有上一次会话时为 NaN。
         private float _swingIdleGap = float.NaN;
 
         /// <summary>
@@ -267,13 +267,13 @@ namespace Mace
                 }
                 ByHurtCollider.Remove(hurtCollider);
             }
-            MaceBehaviour c = hurtCollider.GetComponentInParent<MaceBehaviour>();
+            MaceBehaviour found = hurtCollider.GetComponentInParent<MaceBehaviour>();
             // The fallback accepts only a mace whose Awake passed every check and that Fail has
             // not disabled.
-            if (c != null && c._initialized && !c._disabled)
+            if (found != null && found._initialized && !found._disabled)
             {
-                ByHurtCollider[hurtCollider] = c;
-                behaviour = c;
+                ByHurtCollider[hurtCollider] = found;
+                behaviour = found;
                 return true;
             }
             return false;
@@ -296,11 +296,11 @@ namespace Mace
                 }
                 ByItemMelee.Remove(itemMelee);
             }
-            MaceBehaviour c = itemMelee.GetComponent<MaceBehaviour>();
-            if (c != null && c._initialized && !c._disabled)
+            MaceBehaviour found = itemMelee.GetComponent<MaceBehaviour>();
+            if (found != null && found._initialized && !found._disabled)
             {
-                ByItemMelee[itemMelee] = c;
-                behaviour = c;
+                ByItemMelee[itemMelee] = found;
+                behaviour = found;
                 return true;
             }
             return false;
@@ -450,7 +450,7 @@ namespace Mace
             return value < 0f ? 0f : value;
         }
 
-        // 只读暴露摇击会话标识
+        // 只读暴露挥击会话标识
         internal int SwingSeq => _swingSeq;
         internal bool SwingContinued => _swingContinued;
         // 对齐"最近一次会话"的空闲窗；意义请见 _swingIdleGap 注释
@@ -528,7 +528,7 @@ namespace Mace
                 MaceBalance.TryComputeKneeInfo(settings, EffectiveBaseDamage,
                     out _, out _, out _, out _, out float secondKneeHeight, out _);
                 string secondKnee = IsFinite(secondKneeHeight) ? secondKneeHeight.ToString("F2") : "N/A";
-                string past2 = IsFinite(secondKneeHeight) ? (effectiveHeight > secondKneeHeight).ToString() : "N/A";
+                string pastSecondKnee = IsFinite(secondKneeHeight) ? (effectiveHeight > secondKneeHeight).ToString() : "N/A";
                 Plugin.Log?.LogInfo("[Mace] 高度结算 attacker=" + attackerName +
                     " source=" + source +
                     " rawHeight=" + rawHeight.ToString("F2") +
@@ -538,7 +538,7 @@ namespace Mace
                     " isAirHit=" + isAirHit +
                     " damage=" + damage +
                     " secondKneeHeight=" + secondKnee +
-                    " pastSecondKnee=" + past2);
+                    " pastSecondKnee=" + pastSecondKnee);
             }
 
             _lockedHeight = rawHeight;
@@ -612,8 +612,7 @@ namespace Mace
                 // skips the battery cost. An invalid snapshot uses the full damage.
                 int rawBefore = healthBefore.HealthCurrent;
                 overkill = rawBefore >= 0 && rawBefore < damage;
-                int clamped = rawBefore < 0 ? 0 : (rawBefore > damage ? damage : rawBefore);
-                effectiveDamage = clamped;
+                effectiveDamage = rawBefore < 0 ? 0 : (rawBefore > damage ? damage : rawBefore);
             }
             else
             {
@@ -923,8 +922,8 @@ namespace Mace
         // fallDistance 兜底：取当前 fallDistance（非法或非正则为 0），供 TryGetTotalDrop 失败时使用
         private static float GetFallDistanceFallback(PlayerCollisionController collision)
         {
-            float maxFallDistance = collision.fallDistance;
-            return !IsFinite(maxFallDistance) || maxFallDistance <= 0f ? 0f : maxFallDistance;
+            float fallDistance = collision.fallDistance;
+            return !IsFinite(fallDistance) || fallDistance <= 0f ? 0f : fallDistance;
         }
 
         private void ResetLocalDrop()
